@@ -113,7 +113,7 @@ namespace SimpleHttpFileServer
                         if(0 < cookieParts.Length)
                         {
                             var maxAge = TimeSpan.FromMinutes(10);
-                            var expiresAs = DateTime.UtcNow.Add(maxAge).ToString("dddd, dd-MM-yyyy HH:mm:ss GMT");
+                            var expiresAs = DateTime.UtcNow.Add(maxAge).ToString("dddd, dd-MM-yyyy HH:mm:ss 'GMT'");
                             foreach(var cookie in cookieParts)
                             {
                                 var keyValue = cookie.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);

@@ -87,6 +87,7 @@ namespace SimpleHttpFileServer.Tests
             Assert.Equal(2, cookies.Length);
             Assert.StartsWith("a=1; Max-Age=600; Expires=", cookies[0]);
             Assert.StartsWith("b=2; Max-Age=600; Expires=", cookies[1]);
+            Assert.EndsWith(" GMT;", cookies[0]);
             Assert.False((await _client.GetAsync("a.txt?cookies=")).Headers.Contains("Set-Cookie"));
             Assert.False((await _client.GetAsync("a.txt?cookies=a%3D")).Headers.Contains("Set-Cookie"));
             Stop();
