@@ -17,7 +17,11 @@ namespace SimpleHttpFileServer.Tests
 
         public ProgramTests()
         {
-            _client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri("http://localhost:" + _port + "/") };
+            _client = new HttpClient(new HttpClientHandler { UseCookies = false })
+            {
+                BaseAddress = new Uri("http://localhost:" + _port + "/"),
+                Timeout = TimeSpan.FromSeconds(10),
+            };
         }
 
         public void Dispose()
