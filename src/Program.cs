@@ -71,7 +71,7 @@ namespace SimpleHttpFileServer
             try
             {
                 var context = listener.EndGetContext(ar);
-                var filename = context.Request.Url.AbsolutePath.Replace('/', '\\').TrimStart('\\');
+                var filename = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).Replace('/', '\\').TrimStart('\\');
                 filename = Path.GetFullPath(Path.Combine(_root, filename));
                 var rootPath = Path.GetFullPath(_root);
 

@@ -55,11 +55,11 @@ namespace SimpleHttpFileServer.Tests
         {
             Directory.CreateDirectory(Path.Combine(_root, "sub"));
             File.WriteAllText(Path.Combine(_root, "sub", "a.css"), "body {}");
-            File.WriteAllText(Path.Combine(_root, "b.json"), "{}");
+            File.WriteAllText(Path.Combine(_root, "b ü.json"), "{}");
             File.WriteAllText(Path.Combine(_root, "c.svg"), "<svg/>");
             await Serve(_port, Arguments);
 
-            foreach (var (path, type, body) in new[] { ("sub/a.css", "text/css", "body {}"), ("b.json", "application/json", "{}"), ("c.svg", "image/svg+xml", "<svg/>") })
+            foreach (var (path, type, body) in new[] { ("sub/a.css", "text/css", "body {}"), ("b ü.json", "application/json", "{}"), ("c.svg", "image/svg+xml", "<svg/>") })
             {
                 var response = await _client.GetAsync(path);
                 Assert.Equal(type, response.Content.Headers.ContentType.MediaType);
