@@ -106,7 +106,7 @@ namespace SimpleHttpFileServer
                 var query = HttpUtility.ParseQueryString(context.Request.Url.Query);
                 if(query.AllKeys.Contains("cookies"))
                 {
-                    var cookies = HttpUtility.UrlDecode(query["cookies"]);
+                    var cookies = query["cookies"];
                     if(!string.IsNullOrWhiteSpace(cookies))
                     {
                         var cookieParts = cookies.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
