@@ -127,10 +127,18 @@ namespace SimpleHttpFileServer
                     }
                 }
 
-                using (var fs = File.OpenRead(filename))
+                try
                 {
-                    fs.CopyTo(context.Response.OutputStream);
-                    context.Response.OutputStream.Flush();
+                    using (var fs = File.OpenRead(filename))
+                    {
+                        fs.CopyTo(context.Response.OutputStream);
+                        context.Response.OutputStream.Flush();
+                    }
+                }
+                catch
+                {
+                    context.Response.Abort();
+                    throw;
                 }
 
                 context.Response.Close();
